@@ -39,7 +39,7 @@ internal sealed class ExportLinksForm : Form
         MinimizeBox = false;
         Padding = new Padding(Theme.S(16));
 
-        var header = new CardPanel($"{items.Count(i => i.HasLinks)} upload(s) ready to share", "\uE72D") { Dock = DockStyle.Top };
+        var header = new CardPanel($"{items.Count(i => i.HasLinks)} upload(s) ready to share", "\uE72D") { Dock = DockStyle.Fill };
 
         // Selector de formato (full / short / both).
         var modePanel = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };

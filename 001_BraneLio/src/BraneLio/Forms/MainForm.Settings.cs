@@ -41,7 +41,7 @@ internal sealed partial class MainForm
         var refresh = new ModernButton("Refresh", Glyphs.Refresh);
         refresh.Click += async (_, _) => await RefreshAccountAsync();
         _accountCard.Add(new FormRow("API key", _apiKeyBox, reveal).Stretch(_apiKeyBox));
-        _accountCard.Add(refresh, false, FormRow.LabelWidth);
+        _accountCard.Add(new FormRow("", refresh), true, FormRow.LabelWidth);
         _accountCard.Add(_accountLabel);
 
         var mirrorsCard = new CardPanel("Mirrors", Glyphs.Cloud) { AutoHeight = true };

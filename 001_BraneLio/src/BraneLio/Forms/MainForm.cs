@@ -98,7 +98,7 @@ internal sealed partial class MainForm : Form
         _btnRemove.Click += (_, _) => RemoveSelected();
         _btnExport.Click += (_, _) => { using var dlg = new ExportLinksForm(_items, _settings); dlg.ShowDialog(this); };
         _btnStart.Click += async (_, _) => await StartAsync();
-        _btnStop.Click += (_, _) => _cts?.Cancel();
+        _btnStop.Click += (_, _) => Stop();
 
         var btnLink = new ModernButton("Add link", Glyphs.Link);
         btnLink.Click += (_, _) => AddLink(_linkBox.Text);
@@ -117,7 +117,7 @@ internal sealed partial class MainForm : Form
         _uploadsPage.Controls.Add(card);
     }
 
-    private void ShowPage(Control page)
+    internal void ShowPage(Control page)
     {
         _uploadsPage.Visible = page == _uploadsPage;
         _settingsPage.Visible = page == _settingsPage;
