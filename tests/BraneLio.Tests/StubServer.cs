@@ -35,7 +35,7 @@ public sealed class StubServer : IDisposable
         for (int attempt = 0; ; attempt++)
         {
             try { info = api.GetUploadInfoAsync(Key, default).GetAwaiter().GetResult(); break; }
-            catch (Exception) when (attempt < 150) { Thread.Sleep(200); }
+            catch (Exception) when (attempt < 150 && !_process.HasExited) { Thread.Sleep(200); }
         }
         string seed = NewFile(3000);
         SeedBytes = File.ReadAllBytes(seed);
