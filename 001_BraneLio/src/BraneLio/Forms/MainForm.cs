@@ -253,6 +253,7 @@ internal sealed partial class MainForm : Form
                 Application.SetSuspendState(PowerState.Hibernate, false, false);
                 break;
             case AfterQueueActions.Shutdown:
+                // The delay leaves the user time to cancel it with "shutdown /a".
                 Process.Start(new ProcessStartInfo("shutdown", "/s /t 30") { UseShellExecute = false, CreateNoWindow = true });
                 break;
         }
