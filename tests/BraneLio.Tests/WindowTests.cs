@@ -74,6 +74,10 @@ public sealed class WindowTests
         Assert.Equal($"http://h/a{nl}http://h/b{nl}", preview.Text);
         buttons.Single(x => x.Text == "Both").PerformClick();
         Assert.Equal($"http://h/files/a{nl}http://h/a{nl}{nl}http://h/files/b{nl}http://h/b{nl}", preview.Text);
+
+        // The preview and every button must lie inside the card, not be clipped below it.
+        var card = Find<CardPanel>(form).Single();
+        Assert.All(buttons.Append<Control>(preview), c => Assert.True(card.ClientRectangle.Contains(card.RectangleToClient(c.RectangleToScreen(c.ClientRectangle))), c.Text));
     }
 
     [Fact]
