@@ -14,8 +14,8 @@ internal sealed class ExportLinksForm : Form
     private readonly IReadOnlyList<UploadItem> _items;
     private readonly SettingsService _settings;
 
-    private readonly ModernButton _tFull = new("Full URLs", "\uE71B", ButtonKind.Secondary) { IsToggle = true, Checked = true };
-    private readonly ModernButton _tShort = new("Short URLs", "\uE71B", ButtonKind.Secondary) { IsToggle = true };
+    private readonly ModernButton _tFull = new("Full URLs", Glyphs.Link, ButtonKind.Secondary) { IsToggle = true, Checked = true };
+    private readonly ModernButton _tShort = new("Short URLs", Glyphs.Link, ButtonKind.Secondary) { IsToggle = true };
     private readonly ModernButton _tBoth = new("Both", null, ButtonKind.Secondary) { IsToggle = true };
     private readonly CheckBox _chkNames = new() { Text = "Include file names", AutoSize = true, Checked = true };
     private readonly InputBox _out = new(multiline: true);
@@ -39,9 +39,9 @@ internal sealed class ExportLinksForm : Form
         MinimizeBox = false;
         Padding = new Padding(Theme.S(16));
 
-        var header = new CardPanel($"{items.Count(i => i.HasLinks)} upload(s) ready to share", "\uE72D") { Dock = DockStyle.Fill };
+        var card = new CardPanel($"{items.Count(i => i.HasLinks)} upload(s) ready to share", Glyphs.Share) { Dock = DockStyle.Fill };
 
-        // Selector de formato (full / short / both).
+        // Format selector (full / short / both).
         var modePanel = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
         foreach (var t in new[] { _tFull, _tShort, _tBoth })
         {
@@ -62,19 +62,19 @@ internal sealed class ExportLinksForm : Form
         _out.Box.WordWrap = false;
         _out.Box.ScrollBars = ScrollBars.Both;
 
-        var copyBtn = new ModernButton("Copy to clipboard", "\uE8C8", ButtonKind.Primary);
-        var saveBtn = new ModernButton("Save to file…", "\uE74E", ButtonKind.Secondary);
+        var copyBtn = new ModernButton("Copy to clipboard", Glyphs.Copy, ButtonKind.Primary);
+        var saveBtn = new ModernButton("Save to file…", Glyphs.Save, ButtonKind.Secondary);
         var closeBtn = new ModernButton("Close", null, ButtonKind.Ghost) { DialogResult = DialogResult.Cancel };
         copyBtn.Click += (_, _) => CopyToClipboard();
         saveBtn.Click += (_, _) => SaveToFile();
         var actions = new FlowLayoutPanel { AutoSize = true, WrapContents = false, FlowDirection = FlowDirection.LeftToRight };
         foreach (var b in new Control[] { copyBtn, saveBtn, closeBtn }) { b.Margin = new Padding(0, 0, Theme.S(8), 0); actions.Controls.Add(b); }
 
-        header.Add(modePanel);
-        header.Add(_out, true, 0, -1, true);
-        header.Add(actions);
+        card.Add(modePanel);
+        card.Add(_out, fill: true);
+        card.Add(actions);
 
-        Controls.Add(header);
+        Controls.Add(card);
         CancelButton = closeBtn;
         AcceptButton = copyBtn;
 
@@ -144,7 +144,7 @@ internal sealed class ExportLinksForm : Form
             _settings.Settings.LastExportFolder = Path.GetDirectoryName(dlg.FileName) ?? "";
             // A failure to persist settings must not turn a saved file into an error message, so
             // it is swallowed here.
-            try { _settings.Save(); } catch { /* ignorado */ }
+            try { _settings.Save(); } catch { /* ignored */ }
             MessageBox.Show(this, "Links saved to:\n" + dlg.FileName, "Mirrored.to Uploader", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
         catch (Exception ex)
