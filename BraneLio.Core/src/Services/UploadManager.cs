@@ -418,7 +418,7 @@ public sealed class UploadManager
         private long _lastBytes;
         private long _lastTicks;
         private long _lastEmitTicks;
-        private readonly System.Diagnostics.Stopwatch _sw = System.Diagnostics.Stopwatch.StartNew();
+        private readonly Stopwatch _sw = Stopwatch.StartNew();
 
         public ThrottledProgress(UploadItem item, Action<UploadItem>? changed)
         {
@@ -430,11 +430,11 @@ public sealed class UploadManager
         {
             long now = _sw.ElapsedTicks;
             // Throttle UI updates to ~5/s.
-            if (now - _lastEmitTicks < System.Diagnostics.Stopwatch.Frequency / 5) return;
+            if (now - _lastEmitTicks < Stopwatch.Frequency / 5) return;
 
             // Speed is measured over the time since the last update that was emitted, not since
             // the last call.
-            double seconds = (now - _lastTicks) / (double)System.Diagnostics.Stopwatch.Frequency;
+            double seconds = (now - _lastTicks) / (double)Stopwatch.Frequency;
             if (seconds > 0)
                 _item.SpeedBytesPerSec = (bytesSent - _lastBytes) / seconds;
 

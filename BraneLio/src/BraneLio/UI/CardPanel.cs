@@ -246,7 +246,7 @@ internal sealed class WrapLabel : Label
 }
 
 /// <summary>Settings row: fixed-width muted label on the left + controls laid out left-to-right
-/// with an 8dp gap (the WinUI11 SettingsRowCard pattern). No Dock docking, so controls keep
+/// with an 8dp gap (the WinUI SettingsCard pattern). No Dock docking, so controls keep
 /// their own heights and equal-width controls can never overlap.</summary>
 internal sealed class FormRow : Panel
 {
