@@ -34,7 +34,7 @@ internal sealed partial class MainForm
     {
         foreach (var box in new[] { _apiKeyBox, _linkPasswordBox, _archivePasswordBox }) box.Box.UseSystemPasswordChar = true;
         foreach (var c in new Control[] { _protectLinks, _splitEnabled, _minimizeToTray, _showNotifications, _savedNote }) c.Font = Theme.Body;
-        _afterQueue.Items.AddRange(AfterQueueActions.All.Select(a => (object)AfterQueueActions.Describe(a)).ToArray());
+        _afterQueue.Items.AddRange(AfterQueueActions.All.Select(AfterQueueActions.Describe).ToArray());
 
         var reveal = new ModernButton("Show", Glyphs.View) { IsToggle = true };
         reveal.Click += (_, _) => { reveal.Checked = !reveal.Checked; _apiKeyBox.Box.UseSystemPasswordChar = !reveal.Checked; };
